@@ -213,7 +213,11 @@ namespace G_scanPCUtilitySetup
 
             BeforeUnInstall();
 
-            if (UnInstall() == false) return;
+            if (UnInstall() == false)
+            {
+                mbAppRunning = false;
+                return;
+            }
 
             BeforeInstall();
             Install();
@@ -679,6 +683,12 @@ namespace G_scanPCUtilitySetup
                     bool bCorrectVerPCUtilFile = false;
                     if (File.Exists(strExe) == true)
                     {
+                        FileVersionInfo verInfo = FileVersionInfo.GetVersionInfo(strExe);
+                        string strFileVersion = verInfo.FileVersion;
+                        string strProductVersion = verInfo.ProductVersion;
+
+                        if (strFileVersion == "2.0.8.1") bCorrectVerPCUtilFile = true;
+
                         // 작년, 작년 버전 설치 프로그램으로 인스톨 했다면 인스톨하고 Uninstall
                         if (!CreateUninstallPackageFolder()) return false;
 
@@ -692,11 +702,6 @@ namespace G_scanPCUtilitySetup
                         }
 
                         int m_exitCode = pr.ExitCode;
-                        FileVersionInfo verInfo = FileVersionInfo.GetVersionInfo(strExe);
-                        string strFileVersion = verInfo.FileVersion;
-                        string strProductVersion = verInfo.ProductVersion;
-
-                        if (strFileVersion == "2.0.8.1") bCorrectVerPCUtilFile = true;
                     }
 
                     if (bCorrectVerPCUtilFile == true || mstrInstalledGscanUtilityVersion[i] == "15.03.1901")

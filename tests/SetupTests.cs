@@ -171,6 +171,20 @@ namespace Tests
         }
 
         [Fact]
+        public void FailedRemovalEndsTheWatcher()
+        {
+            AddUninstallEntry(ENTRY_GUID, "Elrelia", "15.03.1901", MakeProgramFolder("other"));
+            SetMainFolder(MakeProgramFolder("app"));
+            Program.PCInstallDescTable.Clear();
+
+            MessageShownDuring(() => typeof(Program).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null));
+            Process prUtility = StartProcessNamed("PCUTILV2");
+            Thread.Sleep(1000);
+
+            Assert.False(prUtility.HasExited);
+        }
+
+        [Fact]
         public void InstallerDatabaseCopiesAreRemoved()
         {
             string strPackage = Path.Combine(mstrTestDir, "other.msi");
@@ -180,6 +194,21 @@ namespace Tests
             Assert.True(Program.UnInstall());
 
             Assert.Equal(new[] { "msiexec /qb!- /x " + strPackage, "msiexec /qb!- /x {16155F18-21BF-4AFF-8AE9-B6BECCC6233A}" }, Log().OrderBy(s => s, StringComparer.Ordinal));
+            Assert.Null(Registry.LocalMachine.OpenSubKey(USERDATA_KEY + "1"));
+        }
+
+        [Fact]
+        public void InstallerDatabaseCopyWhoseProgramTheUninstallerDeletesIsRemoved()
+        {
+            string strFolder = MakeProgramFolder("app");
+            string strPackage = Path.Combine(mstrTestDir, "old.msi");
+            AddInstallerEntry("1", "Elrelia", "15.03.1902", strPackage, strFolder);
+            SetMainFolder(strFolder);
+
+            Assert.True(Program.UnInstall());
+
+            Assert.False(Directory.Exists(strFolder + "pcutil"));
+            Assert.Equal(new[] { "ISSSetup.exe /uninstall", "msiexec /qb!- /x " + strPackage }, Log());
             Assert.Null(Registry.LocalMachine.OpenSubKey(USERDATA_KEY + "1"));
         }
 
