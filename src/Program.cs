@@ -245,17 +245,25 @@ namespace G_scanPCUtilitySetup
                         // and case-sensitive.
                         if (strAppName.Contains(KillProcess.ProcessName) == true)
                         {
-                            strList.Add(KillProcess.ProcessName + "\t" + "(ProcessId = " + KillProcess.Id + ")");
+                            try
+                            {
+                                KillProcess.Kill();
+                            }
+                            catch (Exception)
+                            {
+                                // A process that has just exited, or that this user may not end,
+                                // is not counted, so it cannot keep the loop going.
+                                continue;
+                            }
 
-                            KillProcess.Kill();
+                            strList.Add(KillProcess.ProcessName + "\t" + "(ProcessId = " + KillProcess.Id + ")");
                         }
                     }
                 }
                 catch (Exception)
                 {
-                    // Kill or ProcessName can throw, for example when a process exits between
-                    // enumeration and Kill or when access is denied. The whole pass is then
-                    // retried.
+                    // ProcessName can throw, for example when a process exits during enumeration.
+                    // The whole pass is then retried.
                     continue;
                 }
 
