@@ -384,21 +384,27 @@ namespace G_scanPCUtilitySetup
                                 RegistryKey rkInstallPropertiesSubKey = rkProductSubKey.OpenSubKey(strInstallPropertiesSubKeyName);
                                 if (rkInstallPropertiesSubKey != null)
                                 {
-                                    // A missing value throws here, and the single catch outside
-                                    // the loops ends the whole scan. Entries added before that
-                                    // point stay in the lists.
-                                    string strDisplayName = rkInstallPropertiesSubKey.GetValue("DisplayName").ToString();
-                                    string strLocalPackage = rkInstallPropertiesSubKey.GetValue("LocalPackage").ToString();
-                                    string strPublisher = rkInstallPropertiesSubKey.GetValue("Publisher").ToString();
-                                    string strVersion = rkInstallPropertiesSubKey.GetValue("DisplayVersion").ToString();
-                                    string strInstallLocation = rkInstallPropertiesSubKey.GetValue("InstallLocation").ToString();
-                                    rkInstallPropertiesSubKey.Close();
-                                    if (strDisplayName.ToUpper() == "G-SCAN PC UTILITY")
+                                    try
                                     {
-                                        mstrInstalledGscanUtilityMsi.Add(strLocalPackage);
-                                        mstrInstalledGscanUtilityPublisher.Add(strPublisher);
-                                        mstrInstalledGscanUtilityVersion.Add(strVersion);
-                                        mstrInstalledGscanUtilityInstallLocation.Add(strInstallLocation);
+                                        // A missing value throws here. That product is skipped, as
+                                        // other programs often lack some of these values.
+                                        string strDisplayName = rkInstallPropertiesSubKey.GetValue("DisplayName").ToString();
+                                        string strLocalPackage = rkInstallPropertiesSubKey.GetValue("LocalPackage").ToString();
+                                        string strPublisher = rkInstallPropertiesSubKey.GetValue("Publisher").ToString();
+                                        string strVersion = rkInstallPropertiesSubKey.GetValue("DisplayVersion").ToString();
+                                        string strInstallLocation = rkInstallPropertiesSubKey.GetValue("InstallLocation").ToString();
+                                        rkInstallPropertiesSubKey.Close();
+                                        if (strDisplayName.ToUpper() == "G-SCAN PC UTILITY")
+                                        {
+                                            mstrInstalledGscanUtilityMsi.Add(strLocalPackage);
+                                            mstrInstalledGscanUtilityPublisher.Add(strPublisher);
+                                            mstrInstalledGscanUtilityVersion.Add(strVersion);
+                                            mstrInstalledGscanUtilityInstallLocation.Add(strInstallLocation);
+                                        }
+                                    }
+                                    catch (Exception)
+                                    {
+                                        rkInstallPropertiesSubKey.Close();
                                     }
                                 }
                             }

@@ -187,14 +187,20 @@ namespace Tests
         [Fact]
         public void InstallerDatabaseCopiesAreRemoved()
         {
+            // The scan takes the products in the store's order; the first one it meets is another
+            // program's, with no Publisher or InstallLocation.
+            foreach (string strProduct in new[] { "1", "2", "3" }) Registry.LocalMachine.CreateSubKey(USERDATA_KEY + strProduct).Close();
+            string[] strProducts = Registry.LocalMachine.OpenSubKey(USERDATA_KEY).GetSubKeyNames();
+            SetValue(USERDATA_KEY + strProducts[0] + "\\InstallProperties", "DisplayName", "Runtime");
+
             string strPackage = Path.Combine(mstrTestDir, "other.msi");
-            AddInstallerEntry("1", "Other", "1.0.0", strPackage, "");
-            AddInstallerEntry("2", "Elrelia", "15.03.1901", "", mstrTestDir + "/");
+            AddInstallerEntry(strProducts[1], "Other", "1.0.0", strPackage, "");
+            AddInstallerEntry(strProducts[2], "Elrelia", "15.03.1901", "", mstrTestDir + "/");
 
             Assert.True(Program.UnInstall());
 
             Assert.Equal(new[] { "msiexec /qb!- /x " + strPackage, "msiexec /qb!- /x {16155F18-21BF-4AFF-8AE9-B6BECCC6233A}" }, Log().OrderBy(s => s, StringComparer.Ordinal));
-            Assert.Null(Registry.LocalMachine.OpenSubKey(USERDATA_KEY + "1"));
+            Assert.Null(Registry.LocalMachine.OpenSubKey(USERDATA_KEY + strProducts[1]));
         }
 
         [Fact]
