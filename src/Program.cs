@@ -301,11 +301,12 @@ namespace G_scanPCUtilitySetup
                             string strDisplayName = subKey.GetValue("DisplayName").ToString();
                             string strPublisher = subKey.GetValue("Publisher").ToString();
                             string strVersion = subKey.GetValue("DisplayVersion").ToString();
-                            mstrInstallLocation = subKey.GetValue("InstallLocation").ToString();
+                            string strInstallLocation = subKey.GetValue("InstallLocation").ToString();
 
                             if (strDisplayName.ToUpper() == "G-SCAN PC UTILITY")
                             {
                                 mstrInstallGuid = subKeyName;
+                                mstrInstallLocation = strInstallLocation;
 
                                 if (strPublisher == "Elrelia")
                                 {
