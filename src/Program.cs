@@ -602,8 +602,8 @@ namespace G_scanPCUtilitySetup
                     // After the bundled uninstaller, the registry is read again. If the exe still
                     // exists under the same condition, removal has failed and message 583 is
                     // shown. If the entry is still code 1 or 2 and the exe is gone, msiexec
-                    // removes it and the check repeats. The loop ends once the entry is no longer
-                    // code 1 or 2.
+                    // removes it and the check repeats; a non-zero exit code from msiexec aborts
+                    // setup. The loop ends once the entry is no longer code 1 or 2.
                     while (true)
                     {
                         //  다시 Resigtry 의 정보를 읽어 2절이 깨진 버전을 uninstall 한다.
@@ -642,6 +642,7 @@ namespace G_scanPCUtilitySetup
                             // subkey name, used here as the product code.
                             pr = Process.Start("msiexec", "/qb!- /x " + mstrInstallGuid);
                             pr.WaitForExit();
+                            if (pr.ExitCode != 0) return false;
                         }
                         else
                         {

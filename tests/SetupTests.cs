@@ -171,6 +171,22 @@ namespace Tests
         }
 
         [Fact]
+        public void FailedMsiexecRemovalEndsTheRemoval()
+        {
+            // msiexec cannot remove an entry whose key is not a product code, so the entry stays.
+            string strFolder = MakeProgramFolder("app");
+            AddUninstallEntry("InstallShield_" + ENTRY_GUID, "Elrelia", "15.03.1901", strFolder);
+            SetMainFolder(strFolder);
+
+            bool bResult = true;
+            Thread th = new Thread(() => bResult = Program.UnInstall()) { IsBackground = true };
+            th.Start();
+
+            Assert.True(th.Join(20000));
+            Assert.False(bResult);
+        }
+
+        [Fact]
         public void FailedRemovalEndsTheWatcher()
         {
             AddUninstallEntry(ENTRY_GUID, "Elrelia", "15.03.1901", MakeProgramFolder("other"));
@@ -275,6 +291,7 @@ namespace Tests
 
         private static void AddInstallerEntry(string strProduct, string strPublisher, string strVersion, string strPackage, string strLocation)
         {
+            if (strPackage != "") File.WriteAllText(strPackage, "");
             AddEntry(USERDATA_KEY + strProduct + "\\InstallProperties", strPublisher, strVersion, strLocation, strPackage);
         }
 
