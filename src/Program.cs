@@ -357,7 +357,7 @@ namespace G_scanPCUtilitySetup
             }
         }
 
-        public static void GetIntalledGscanPCUtilityMsi()
+        public static void GetInstalledGscanPCUtilityMsi()
         {
             try
             {
@@ -687,7 +687,7 @@ namespace G_scanPCUtilitySetup
             }
 
             // MSI Registry 검사 후 기존 G-scan PC Utility uninstall
-            GetIntalledGscanPCUtilityMsi();
+            GetInstalledGscanPCUtilityMsi();
 
             // The parallel lists share one index per product. Entry i in each list comes from the
             // same InstallProperties key.
