@@ -208,7 +208,7 @@ namespace G_scanPCUtilitySetup
             CloseAllPcUtilityApps();
 
             mbAppRunning = true;
-            System.Threading.Thread thProc = new System.Threading.Thread(CloseAllPcUtilityAppsThreadProc);
+            Thread thProc = new Thread(CloseAllPcUtilityAppsThreadProc);
             thProc.Start();
 
             BeforeUnInstall();
@@ -225,7 +225,7 @@ namespace G_scanPCUtilitySetup
             // Clearing the flag ends the watcher loop after its current pass. The 500 ms wait
             // gives it time to see the flag.
             mbAppRunning = false;
-            System.Threading.Thread.Sleep(500);
+            Thread.Sleep(500);
         }
 
 
@@ -278,7 +278,7 @@ namespace G_scanPCUtilitySetup
             while (mbAppRunning == true)
             {
                 CloseAllPcUtilityApps();
-                System.Threading.Thread.Sleep(100);
+                Thread.Sleep(100);
             }
         }
 
@@ -525,19 +525,19 @@ namespace G_scanPCUtilitySetup
                         // ignore which section a key sits in.
                         strLine = strLine.Replace(" ", "");
 
-                        if (strLine.Length >= 6 && strLine.Substring(0, 0 + 6) == "Gscan=") strData[1] = strLine;
-                        else if (strLine.Length >= 9 && strLine.Substring(0, 0 + 9) == "TestPage=") strData[2] = strLine;
-                        else if (strLine.Length >= 9 && strLine.Substring(0, 0 + 9) == "AlarmSet=") strData[4] = strLine;
-                        else if (strLine.Length >= 6 && strLine.Substring(0, 0 + 6) == "Timer=") strData[5] = strLine;
-                        else if (strLine.Length >= 11 && strLine.Substring(0, 0 + 11) == "UserSerial=") strData[7] = strLine;
-                        else if (strLine.Length >= 9 && strLine.Substring(0, 0 + 9) == "Password=") strData[8] = strLine;
-                        else if (strLine.Length >= 15 && strLine.Substring(0, 0 + 15) == "SelectedSerial=") strData[9] = strLine;
-                        else if (strLine.Length >= 5 && strLine.Substring(0, 0 + 5) == "NAME=") strData[10] = strLine;
-                        else if (strLine.Length >= 6 && strLine.Substring(0, 0 + 6) == "PHONE=") strData[11] = strLine;
-                        else if (strLine.Length >= 6 && strLine.Substring(0, 0 + 6) == "EMAIL=") strData[12] = strLine;
-                        else if (strLine.Length >= 5 && strLine.Substring(0, 0 + 5) == "SHOP=") strData[13] = strLine;
-                        else if (strLine.Length >= 8 && strLine.Substring(0, 0 + 8) == "ADDRESS=") strData[14] = strLine;
-                        else if (strLine.Length >= 7 && strLine.Substring(0, 0 + 7) == "Nation=") strData[16] = strLine;
+                        if (strLine.Length >= 6 && strLine.Substring(0, 6) == "Gscan=") strData[1] = strLine;
+                        else if (strLine.Length >= 9 && strLine.Substring(0, 9) == "TestPage=") strData[2] = strLine;
+                        else if (strLine.Length >= 9 && strLine.Substring(0, 9) == "AlarmSet=") strData[4] = strLine;
+                        else if (strLine.Length >= 6 && strLine.Substring(0, 6) == "Timer=") strData[5] = strLine;
+                        else if (strLine.Length >= 11 && strLine.Substring(0, 11) == "UserSerial=") strData[7] = strLine;
+                        else if (strLine.Length >= 9 && strLine.Substring(0, 9) == "Password=") strData[8] = strLine;
+                        else if (strLine.Length >= 15 && strLine.Substring(0, 15) == "SelectedSerial=") strData[9] = strLine;
+                        else if (strLine.Length >= 5 && strLine.Substring(0, 5) == "NAME=") strData[10] = strLine;
+                        else if (strLine.Length >= 6 && strLine.Substring(0, 6) == "PHONE=") strData[11] = strLine;
+                        else if (strLine.Length >= 6 && strLine.Substring(0, 6) == "EMAIL=") strData[12] = strLine;
+                        else if (strLine.Length >= 5 && strLine.Substring(0, 5) == "SHOP=") strData[13] = strLine;
+                        else if (strLine.Length >= 8 && strLine.Substring(0, 8) == "ADDRESS=") strData[14] = strLine;
+                        else if (strLine.Length >= 7 && strLine.Substring(0, 7) == "Nation=") strData[16] = strLine;
                     }
 
                     File.WriteAllLines(strTempConfigurationFileName, strData);
