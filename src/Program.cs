@@ -575,7 +575,6 @@ namespace G_scanPCUtilitySetup
                 {
                     FileVersionInfo verInfo = FileVersionInfo.GetVersionInfo(strExe1);
                     string strFileVersion = verInfo.FileVersion;
-                    string strProductVersion = verInfo.ProductVersion;
 
                     if (strFileVersion == "2.0.8.1") bCorrectVerPCUtilFile = true;
                 }
@@ -596,8 +595,7 @@ namespace G_scanPCUtilitySetup
                         Thread.Sleep(250);
                     }
 
-                    int m_exitCode = pr.ExitCode;
-                    if (m_exitCode != 0) return false;
+                    if (pr.ExitCode != 0) return false;
 
                     // After the bundled uninstaller, the registry is read again. If the exe still
                     // exists under the same condition, removal has failed and message 583 is
@@ -616,7 +614,6 @@ namespace G_scanPCUtilitySetup
                         {
                             FileVersionInfo verInfo = FileVersionInfo.GetVersionInfo(strExe);
                             string strFileVersion = verInfo.FileVersion;
-                            string strProductVersion = verInfo.ProductVersion;
 
                             if (strFileVersion == "2.0.8.1") bCorrectVerPCUtilFile = true;
                         }
@@ -701,7 +698,6 @@ namespace G_scanPCUtilitySetup
                     {
                         FileVersionInfo verInfo = FileVersionInfo.GetVersionInfo(strExe);
                         string strFileVersion = verInfo.FileVersion;
-                        string strProductVersion = verInfo.ProductVersion;
 
                         if (strFileVersion == "2.0.8.1") bCorrectVerPCUtilFile = true;
 
@@ -716,8 +712,6 @@ namespace G_scanPCUtilitySetup
                             Application.DoEvents();
                             Thread.Sleep(250);
                         }
-
-                        int m_exitCode = pr.ExitCode;
                     }
 
                     if (bCorrectVerPCUtilFile == true || mstrInstalledGscanUtilityVersion[i] == "15.03.1901")
@@ -770,9 +764,7 @@ namespace G_scanPCUtilitySetup
                 Thread.Sleep(250);
             }
 
-            int m_exitCode = pr.ExitCode;
-
-            if (m_exitCode == 0)
+            if (pr.ExitCode == 0)
             {
                 // INSTALLSTATE_DEFAULT (5) is the only state that skips the runtimes. Any other
                 // result, including INSTALLSTATE_UNKNOWN for a product not installed, runs both
@@ -791,8 +783,6 @@ namespace G_scanPCUtilitySetup
                         Application.DoEvents();
                         Thread.Sleep(250);
                     }
-
-                    Path.Combine(Path.GetTempPath(), "VC_redist_x86.exe");
 
                     // The second package is written to the same path as the first. The first
                     // process has exited by now, so the file can be overwritten.
